@@ -27,6 +27,8 @@ namespace FateMusicPlayer
         /// </summary>
         internal static float LastToastAt;
         internal static bool ModEnabled = true;
+        /// <summary>How long a message stays on screen.</summary>
+        private const float ToastSeconds = 4f;
 
         private ConfigEntry<bool> enabledSetting;
 
@@ -54,6 +56,13 @@ namespace FateMusicPlayer
             MusicRuntime.Init(Logger, new Harmony(Guid));
 
             Logger.LogInfo("FATE Music Player " + Version + " loaded; waiting for the game's audio manager.");
+        }
+
+        // Draws the last message until its time is up.
+        private void OnGUI()
+        {
+            if (string.IsNullOrEmpty(LastToast) || Time.unscaledTime - LastToastAt > ToastSeconds) return;
+            GUI.Label(new Rect(20f, 20f, 900f, 40f), LastToast);
         }
 
         // Drives the music runtime once per frame.

@@ -485,7 +485,7 @@ namespace FateMusicPlayer
         /// music was stopped by script, so that the game's and the mod's
         /// playback agree about which slot is playing.
         /// </summary>
-        internal static void RememberSlot(int bucketValue, bool stopped)
+        internal static void RememberSlot(int bucketValue, bool silenced)
         {
             object manager = Manager();
             if (manager == null)
@@ -502,7 +502,7 @@ namespace FateMusicPlayer
                 }
                 if (stoppedField != null)
                 {
-                    stoppedField.SetValue(manager, stopped);
+                    stoppedField.SetValue(manager, silenced);
                 }
             }
             catch

@@ -164,6 +164,7 @@ namespace FateMusicPlayer
         /// </summary>
         static void AfterDungeonMusic(object __instance)
         {
+            if (!FateMusicPlayerPlugin.ModEnabled) return;
             try
             {
                 int setting = GameMusic.DungeonMusicValue();
@@ -199,6 +200,7 @@ namespace FateMusicPlayer
         /// </summary>
         static void AfterMainMenuMusic()
         {
+            if (!FateMusicPlayerPlugin.ModEnabled) return;
             try
             {
                 // The intro music can span several slots, so songs from all of them are pooled.
