@@ -21,12 +21,13 @@ namespace FateMusicPlayer.Tests
     {
         private static readonly StringBuilder log = new StringBuilder();
 
-        internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "fate-music-tests-" + Guid.NewGuid().ToString("N"));
+        internal static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game");
         internal static readonly string Packs = Path.Combine(Folder, "BepInEx", "plugins", "FateMusicPlayer", "packs");
         internal static readonly string LibraryPath = Path.Combine(Folder, "BepInEx", "config", "library.json");
 
         static Game()
         {
+            if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
             Directory.CreateDirectory(Path.GetDirectoryName(LibraryPath));
             File.WriteAllText(LibraryPath, "{\"version\":1,\"settings\":["
                 + "{\"id\":\"user:pinned\",\"enabled\":true,\"selected\":true,\"loopSeconds\":2},"

@@ -258,7 +258,7 @@ namespace FateMusicPlayer.Tests
 
         private static string Temporary()
         {
-            return Path.Combine(Path.GetTempPath(), "fate-music-tests-" + Guid.NewGuid().ToString("N"));
+            return Path.Combine(Game.Folder, "other", Guid.NewGuid().ToString("N"));
         }
 
         /// <summary>Runs the commands while xdotool answers the file window they open: a path typed in, or Escape.</summary>
@@ -266,7 +266,7 @@ namespace FateMusicPlayer.Tests
         {
             Task answer = Task.Run(() =>
             {
-                Xdotool("search --sync --name \"" + window + "\"");
+                Xdotool("search --sync --name \"" + window + "\" sleep 0.3");
                 if (path == null) Xdotool("key Escape");
                 else Xdotool("key ctrl+a type --delay 5 \"" + path + "\"");
                 if (path != null) Xdotool("key Return");

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Tableflip;
 using UnityEngine;
@@ -101,6 +102,18 @@ namespace FateMusicPlayer.Tests
             {
                 Game.Run("config Enabled true", "dungeon", "stop");
             }
+        }
+
+        [Fact]
+        public void EnabledOffInTheCfgAtStartLeavesTheGamesOwnMusic()
+        {
+            // The dungeon slot's one song is off, which silences it while the player is enabled.
+            string config = Path.Combine(Game.Folder, "other", "disabled", "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "garrerel.musicplayer.cfg"), "[General]\nEnabled = false\n");
+            File.WriteAllText(Path.Combine(config, "library.json"), "{\"settings\":[{\"id\":\"game:2:0:03_Deep_Halls\",\"enabled\":false}]}");
+            string output = Game.Start(Path.Combine(Game.Folder, "other", "disabled"), "", "play DungeonMusic", "wait 0.2", "status");
+            Assert.Contains("Music channel 1: 03_Deep_Halls", output);
         }
 
         [Fact]

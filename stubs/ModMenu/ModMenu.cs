@@ -55,7 +55,6 @@ namespace PrisaDex.ModMenu
         public static ModMenuModule RegisterModule(string id, string name)
         {
             ModMenuModule module = ModMenuPlugin.OlderApi.Value ? new ModMenuModule() : new TrackModule();
-            module.Id = id;
             module.Name = name;
             Modules.Add(module);
             return module;
@@ -106,7 +105,6 @@ namespace PrisaDex.ModMenu
     /// <summary>The older module type: toggles, actions, sliders and notes.</summary>
     public class ModMenuModule : IDisposable
     {
-        public string Id;
         public string Name;
         public List<ModSetting> Settings = new List<ModSetting>();
 

@@ -76,7 +76,6 @@ namespace UnityEngine.Audio
 {
     public sealed class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; internal set; }
     }
 
     public sealed class AudioMixer : Object
@@ -87,7 +86,7 @@ namespace UnityEngine.Audio
         public AudioMixer(string name, params string[] groupNames)
         {
             this.name = name;
-            foreach (string group in groupNames) groups.Add(new AudioMixerGroup { name = group, audioMixer = this });
+            foreach (string group in groupNames) groups.Add(new AudioMixerGroup { name = group });
         }
 
         public AudioMixerGroup[] FindMatchingGroups(string subPath)

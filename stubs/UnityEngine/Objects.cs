@@ -66,7 +66,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public sealed class Coroutine
@@ -126,7 +125,7 @@ namespace UnityEngine
             Time.unscaledTime += FrameSeconds;
             foreach (AudioSource source in Object.FindObjectsOfType<AudioSource>()) source.Advance(FrameSeconds);
             foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
-                if (behaviour.enabled) Call(behaviour, "Update");
+                Call(behaviour, "Update");
             foreach (Coroutine coroutine in Coroutines.ToArray())
             {
                 if (coroutine.Done || coroutine.SteppedAt == frame) continue;
@@ -137,7 +136,7 @@ namespace UnityEngine
             Coroutines.RemoveAll(coroutine => coroutine.Done);
             GUI.Labels.Clear();
             foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
-                if (behaviour.enabled) Call(behaviour, "OnGUI");
+                Call(behaviour, "OnGUI");
         }
 
         internal static void Step(Coroutine coroutine)
