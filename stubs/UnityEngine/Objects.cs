@@ -113,12 +113,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
         private static int frame;
 
-        /// <summary>Runs frames until the given number of seconds has passed.</summary>
-        public static void Run(float seconds)
-        {
-            for (float run = 0f; run < seconds - 0.0001f; run += FrameSeconds) Frame();
-        }
-
         public static void Frame()
         {
             frame++;
