@@ -35,11 +35,11 @@ namespace PrisaDex.ModMenu
             foreach (ModMenuModule module in ModMenuApi.Modules)
             {
                 output.Append("== ").Append(module.Name).Append(" ==\n");
-                foreach (IGrouping<string, ModSetting> category in module.Settings.GroupBy(row => row.Category))
+                string category = null;
+                foreach (ModSetting row in ModMenuApi.InDrawingOrder(module))
                 {
-                    output.Append('[').Append(category.Key).Append("]\n");
-                    foreach (ModSetting row in category)
-                        output.Append(string.Format("{0,4} {1}  {2}{3}\n", ++number, row.Id, row.Label, row.State()));
+                    if (row.Category != category) output.Append('[').Append(category = row.Category).Append("]\n");
+                    output.Append(string.Format("{0,4} {1}  {2}{3}\n", ++number, row.Id, row.Label, row.State()));
                 }
             }
             return output.ToString();
@@ -63,7 +63,13 @@ namespace PrisaDex.ModMenu
         /// <summary>Every row of every module, in drawing order.</summary>
         public static IEnumerable<ModSetting> Rows()
         {
-            return Modules.SelectMany(module => module.Settings.GroupBy(row => row.Category).SelectMany(category => category));
+            return Modules.SelectMany(InDrawingOrder);
+        }
+
+        /// <summary>A module's rows under their categories, each category where its first row stands.</summary>
+        internal static IEnumerable<ModSetting> InDrawingOrder(ModMenuModule module)
+        {
+            return module.Settings.GroupBy(row => row.Category).SelectMany(category => category);
         }
     }
 
