@@ -267,9 +267,11 @@ namespace FateMusicPlayer.Tests
             Task answer = Task.Run(() =>
             {
                 Xdotool("search --sync --name \"" + window + "\" sleep 0.3");
-                if (path == null) Xdotool("key Escape");
-                else Xdotool("key ctrl+a type --delay 5 \"" + path + "\"");
+                // The box is cleared with plain keys: a modifier can be lost on the way.
+                Xdotool(path == null ? "key Escape" : "key End key --repeat 40 BackSpace type --delay 5 \"" + path + "\"");
                 if (path != null) Xdotool("key Return");
+                // A window still open then, because a key went astray, is closed, so the test fails instead of waiting on it.
+                Xdotool("sleep 2 search --name \"" + window + "\" key Escape key Escape");
             });
             string output = Game.Run(commands);
             Assert.True(answer.Wait(30000), "the file window did not open");
