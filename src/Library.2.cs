@@ -821,10 +821,10 @@ namespace FateMusicPlayer
             if (lower.Contains("dungeon")) return "Dungeons";
             if (lower.Contains("templefate") || lower.Contains("town") || lower.Contains("village")) return "Town";
             if (lower.Contains("fatechoice")) return "Fate events";
+            if (lower.Contains("boss")) return "Bosses";
             // Any name starting with "music_" lands here unless an earlier keyword matched first.
             // "mainmenu" already contains "menu".
             if (lower.StartsWith("music_") || lower.Contains("mainmenu") || lower.Contains("menu")) return "Main menu";
-            if (lower.Contains("boss")) return "Bosses";
             return "Other music";
         }
 

@@ -134,9 +134,10 @@ namespace FateMusicPlayer
             {
                 cur.volume = Effective;
                 float left = clip.length - cur.time;
-                // Nothing happens until the remaining time drops to the fade length; with a 4 s
-                // fade on a 60 s clip the handover begins at 56 s.
-                if (left > fade) return;
+                // Nothing happens until the remaining time drops to the fade length, or the source
+                // has stopped at the clip's end; with a 4 s fade on a 60 s clip the handover begins
+                // at 56 s.
+                if (left > fade && cur.isPlaying) return;
 
                 // A fade this short counts as none, which also keeps the division by fade below
                 // away from zero.
@@ -144,6 +145,7 @@ namespace FateMusicPlayer
                 {
                     // Hard cut: start over at the end.
                     cur.time = 0f;
+                    cur.Play();
                     return;
                 }
 

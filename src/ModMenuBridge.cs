@@ -34,7 +34,7 @@ namespace FateMusicPlayer
         /// per category from this before it counts song rows.
         /// </summary>
         private const int MenuCap = 256;
-        private const int PacksRows = 3;
+        private const int PacksRows = 4;
 
         internal static void Init(ManualLogSource logger) { log = logger; }
 
@@ -111,9 +111,9 @@ namespace FateMusicPlayer
             catch (Exception e)
             {
                 if (log != null) log.LogWarning("Could not register with FATE Mod Menu: " + e.Message);
-                // After a failure module is null again, so Tick goes back to retrying every 2
-                // seconds.
-                module = null;
+                // After a failure the half-registered module is disposed and null again, so Tick
+                // goes back to retrying every 2 seconds.
+                Dispose();
             }
         }
 
@@ -135,7 +135,7 @@ namespace FateMusicPlayer
 
             List<Song> songs = Library.Songs;
             List<string> categories = songs.Select(song => song.Category).Distinct().ToList();
-            // Example: with 4 categories the budget is 256 - 3 - 4 = 249 song rows. The count is
+            // Example: with 4 categories the budget is 256 - 4 - 4 = 248 song rows. The count is
             // shared across categories, so later categories can be cut short.
             int budget = MenuCap - PacksRows - categories.Count; // room left after the pack rows and one add row per category
 
@@ -157,7 +157,8 @@ namespace FateMusicPlayer
         }
 
         // Fallback for an API too old for RegisterTrack: compact triple rows, capped
-        // at 84 songs, plus one note when the library holds more.
+        // at a third of the rows left after the pack and ADD SONG rows, plus one note when the
+        // library holds more.
         private static void RegisterSimpleRows(Type type, MethodInfo note, Type api)
         {
             MethodInfo toggle = type.GetMethod("RegisterToggle");
@@ -187,8 +188,8 @@ namespace FateMusicPlayer
 
             List<Song> songs = Library.Songs;
             List<string> categories = songs.Select(song => song.Category).Distinct().ToList();
-            // Three rows per song keep 84 songs under the cap.
-            int budget = 84;
+            // Three rows per song keep the songs under the cap.
+            int budget = (MenuCap - PacksRows - categories.Count) / 3;
             int shown = 0;
             foreach (string label in categories)
             {

@@ -16,9 +16,9 @@ namespace FateMusicPlayer
     {
         /// <summary>
         /// Game time of the last logged warning; throttled warnings are dropped until ten seconds
-        /// after it.
+        /// after it. It starts ten seconds back, so the first warning is always logged.
         /// </summary>
-        static float lastComplaint;
+        static float lastComplaint = -10f;
 
         /// <summary>
         /// The Harmony prefix on MusicPlayerController.PlayMusic.

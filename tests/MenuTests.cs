@@ -56,11 +56,14 @@ namespace FateMusicPlayer.Tests
             for (int n = 0; n < 260; n++) Game.Wav(Path.Combine(pack, n + ".wav"), 0.1f);
             try
             {
-                // 256 rows, less the three pack rows and one ADD SONG row for each of the five categories.
-                Assert.Contains("Registered with FATE Mod Menu: 248 song row(s)", Game.Run("press packs.rescan", "wait 0.5"));
+                // 256 rows, less the four pack rows and one ADD SONG row for each of the five categories.
+                Assert.Contains("Registered with FATE Mod Menu: 247 song row(s)", Game.Run("press packs.rescan", "wait 0.5"));
                 Assert.Contains(ModMenuApi.Rows(), row => row.Id == "limit.note");
-                Assert.Contains("(compact): 84 song row(s)", Game.Run("config OlderApi true", "press packs.rescan", "wait 0.5"));
+                Assert.Equal(256, ModMenuApi.Rows().Count());
+                // A third of those rows, for three rows a song.
+                Assert.Contains("(compact): 82 song row(s)", Game.Run("config OlderApi true", "press packs.rescan", "wait 0.5"));
                 Assert.Contains(ModMenuApi.Rows(), row => row.Id == "limit.note");
+                Assert.InRange(ModMenuApi.Rows().Count(), 254, 256);
             }
             finally
             {

@@ -56,6 +56,9 @@ namespace FateMusicPlayer.Tests
             Game.Run("wait 1.5");
             Assert.InRange(Game.Playing("pinned").time, 2f, 3f);
             Assert.Equal(1f, Game.Playing("pinned").volume, 2);
+            // A preview over the song's end mutes it while it stops; the loop goes on afterwards.
+            Game.Run("wait 44", "press song.user:intro", "wait 6");
+            Assert.NotNull(Game.Playing("pinned"));
         }
 
         [Fact]
