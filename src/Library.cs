@@ -27,7 +27,7 @@ namespace FateMusicPlayer
     internal static class Library
     {
         // Loop-point steps.
-        private const float StepTenth = 0.1f;
+        internal const float StepTenth = 0.1f;
         private const float StepOne = 1f;
         internal const float MaxLoopSeconds = 10f;
 

@@ -88,7 +88,7 @@ namespace FateMusicPlayer
                 // Any previous module is disposed before a new one is registered, so
                 // re-registration replaces the rows and does not add a second set.
                 Dispose();
-                module = register.Invoke(null, new object[] { "garrerel.musicplayer", "FATE Music Player" });
+                module = register.Invoke(null, new object[] { FateMusicPlayerPlugin.Guid, "FATE Music Player" });
                 if (module == null) return;
                 // Clear every cached row method so nothing later registers against a stale module.
                 simpleSlider = null;
@@ -215,7 +215,7 @@ namespace FateMusicPlayer
                 (Action)(() => Preview(target)), target.Category });
             if (slider != null) slider.Invoke(module, new object[] { Id("loop", target.Id), "   → Loop timer (seconds)",
                 (Func<float>)(() => target.LoopSeconds), (Action<float>)(value => Library.SetLoopSeconds(target, value)),
-                0f, 10f, 0.1f, target.Category, null, 1600f });
+                0f, Library.MaxLoopSeconds, Library.StepTenth, target.Category, null, 1600f });
         }
 
         private static void RegisterSongRow(MethodInfo registerTrack, MethodInfo removeAction, Song song)
@@ -235,8 +235,8 @@ namespace FateMusicPlayer
                 (Func<float>)(() => target.LoopSeconds),
                 (Action<float>)(value => Library.SetLoopSeconds(target, value)),
                 0f,
-                10f,
-                0.1f,
+                Library.MaxLoopSeconds,
+                Library.StepTenth,
                 target.Category });
             // A remove action goes only on custom songs with no PackId; songs from a pack leave
             // when their package is removed.

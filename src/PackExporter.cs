@@ -42,7 +42,7 @@ namespace FateMusicPlayer
                 if (string.IsNullOrEmpty(packId)) packId = "SongPack";
 
                 int written = WritePack(zipPath, packId, own);
-                Message("Exported " + written + " song(s) to " + zipPath + ". Requires " + ModId + "-0.4.3.");
+                Message("Exported " + written + " song(s) to " + zipPath + ". Requires " + ModId + "-" + FateMusicPlayerPlugin.Version + ".");
                 return zipPath;
             }
             catch (Exception e)
@@ -162,7 +162,7 @@ namespace FateMusicPlayer
                 // invalid JSON.
                 builder.Append("      \"volume\": ").Append(Mathf.Clamp01(song.Volume).ToString("0.###", CultureInfo.InvariantCulture)).Append(",\n");
                 // Loop gaps are capped at 10 seconds in the export; 12.34 is written as "10.0".
-                builder.Append("      \"loopSeconds\": ").Append(Mathf.Clamp(song.LoopSeconds, 0f, 10f).ToString("0.0", CultureInfo.InvariantCulture)).Append("\n");
+                builder.Append("      \"loopSeconds\": ").Append(Mathf.Clamp(song.LoopSeconds, 0f, Library.MaxLoopSeconds).ToString("0.0", CultureInfo.InvariantCulture)).Append("\n");
                 builder.Append("    }").Append(i == songs.Count - 1 ? "\n" : ",\n");
             }
             builder.Append("  ]\n}\n");
@@ -176,7 +176,7 @@ namespace FateMusicPlayer
                 "  \"website_url\": \"\",\n" +
                 "  \"description\": \"" + "Song pack for FATE Music Player: " + count + " track(s).\",\n" +
                 "  \"dependencies\": [\n" +
-                "    \"" + ModId + "-0.4.3\"\n" +
+                "    \"" + ModId + "-" + FateMusicPlayerPlugin.Version + "\"\n" +
                 "  ]\n}\n";
         }
 
@@ -226,7 +226,7 @@ namespace FateMusicPlayer
             StringBuilder builder = new StringBuilder();
             builder.Append("# ").Append(packId).Append("\n\n");
             builder.Append("A song pack for **FATE Music Player**. Install it with r2modman or Thunderstore Mod Manager.\n\n");
-            builder.Append("It declares ").Append(ModId).Append("-0.4.3 as a dependency, so the player is installed with it.\n\n");
+            builder.Append("It declares ").Append(ModId).Append("-").Append(FateMusicPlayerPlugin.Version).Append(" as a dependency, so the player is installed with it.\n\n");
             builder.Append("Its songs appear in their own categories and play in the location slots they were exported for. ");
             builder.Append("It adds rows only; it never changes the songs that already exist, and removing this package removes exactly these tracks again.\n\n");
             builder.Append("## Songs\n\n");
