@@ -24,7 +24,7 @@ namespace FateMusicPlayer
         private bool fading;
         private float fadeStartedAt;
 
-        /// <summary>True mutes it for the start-of-instance standstill.</summary>
+        /// <summary>True mutes it while a preview plays.</summary>
         private bool silenced;
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace FateMusicPlayer
             get { return host != null && host.clip != null; }
         }
 
-        /// <summary>Mutes the loop source without stopping it (start-of-instance standstill).</summary>
+        /// <summary>Mutes the loop source without stopping it, while a preview plays.</summary>
         internal static void SetSilenced(bool value)
         {
             if (host == null) return;

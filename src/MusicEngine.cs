@@ -7,7 +7,7 @@ using UnityEngine;
 namespace FateMusicPlayer
 {
     /// <summary>
-    /// The heart of the mod. Every time MusicPlayerController.PlayMusic is about to run, this intercepts the call:
+    /// The heart of the mod. Every time AudioManager.PlayMusic is about to run, this intercepts the call:
     /// it works out which songs belong in the slot that is about to play, chooses one from those that are enabled,
     /// and plays it instead - with its own loop, volume, and files behind it. When nothing custom applies, it says
     /// nothing and the game plays its own track exactly as it always has.
@@ -21,7 +21,7 @@ namespace FateMusicPlayer
         static float lastComplaint = -10f;
 
         /// <summary>
-        /// The Harmony prefix on MusicPlayerController.PlayMusic.
+        /// The Harmony prefix on AudioManager.PlayMusic.
         /// Returns false to stop the game's own playback (only ever after the mod has handled the slot), true to let
         /// it run - which it will whenever the slot holds no usable custom song.
         /// The arguments arrive as an array so this compiles whether the game declares the third one or not.
@@ -31,18 +31,18 @@ namespace FateMusicPlayer
             try
             {
                 if (!FateMusicPlayerPlugin.ModEnabled) return true;
-                // Without the setting and the stop flag there is nothing to decide on, so the
+                // Without the slot and the stop flag there is nothing to decide on, so the
                 // game's own call proceeds.
                 if (__args == null || __args.Length < 2) return true;
 
-                // Convert accepts the setting whether the game passes it as an int or as an enum
+                // Convert accepts the slot whether the game passes it as an int or as an enum
                 // value.
-                int setting = Convert.ToInt32(__args[0]);
+                int bucketValue = Convert.ToInt32(__args[0]);
                 bool stopOthers = Convert.ToBoolean(__args[1]);
 
                 // Any exception from here on is caught below, so a broken song or slot falls back
                 // to the game's music instead of silencing it.
-                return Intercept(setting, stopOthers);
+                return Intercept(bucketValue, stopOthers);
             }
             catch (Exception e)
             {
@@ -167,12 +167,12 @@ namespace FateMusicPlayer
             if (!FateMusicPlayerPlugin.ModEnabled) return;
             try
             {
-                int setting = GameMusic.DungeonMusicValue();
-                // A negative value means no dungeon music setting could be read, so the floor
+                int bucketValue = GameMusic.DungeonMusicValue();
+                // A negative value means no dungeon music slot could be read, so the floor
                 // keeps its own track.
-                if (setting < 0) return;
+                if (bucketValue < 0) return;
 
-                List<Song> all = Library.SongsForBucket(setting);
+                List<Song> all = Library.SongsForBucket(bucketValue);
                 // Songs with neither a game clip nor a file cannot play and are left out of every
                 // check below.
                 List<Song> playable = all.Where(s => s.GameClip != null || !string.IsNullOrEmpty(s.FilePath)).ToList();
@@ -186,7 +186,7 @@ namespace FateMusicPlayer
                 // Must come before Intercept, or the floor's source and the chosen song would play
                 // together.
                 GameMusic.SilenceDungeonSource(__instance);
-                Intercept(setting, stopOthers: true);
+                Intercept(bucketValue, stopOthers: true);
             }
             catch (Exception e)
             {
