@@ -157,9 +157,6 @@ namespace FateMusicPlayer
         {
             AudioLoader host = EnsureHost(null);
             if (host == null) return;
-            // Sets the static field from the local so later code goes through the same host
-            // instance.
-            AudioLoader.host = host;
             if (clip == null)
             {
                 if (string.IsNullOrEmpty(path)) return;
@@ -337,9 +334,9 @@ namespace FateMusicPlayer
             if (playingSong == null) return;
             // Keeps the listener unpaused while a preview plays, even if the game pauses it again.
             if (AudioListener.pause) AudioListener.pause = false;
-        // Follows changes to the music volume during a plain preview; the loop blend sources keep
-        // the volume they were given.
-        if (previewSource != null) previewSource.volume = GameMusic.MusicScale;
+            // Follows changes to the music volume during a plain preview; the loop blend sources keep
+            // the volume they were given.
+            if (previewSource != null) previewSource.volume = GameMusic.MusicScale;
         }
 
         private AudioSource NewSource(string name)
